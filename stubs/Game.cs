@@ -336,7 +336,7 @@ public class Game {
         return text.ToString();
     }
 
-    /// <summary>Writes the player's HUD ring as last drawn; the share of its drawn pixels that are bright tells the progress.</summary>
+    /// <summary>Writes the player's HUD ring as last drawn; the share of its drawn pixels where the fill colour outweighs the backing tells the progress.</summary>
     public (bool Open, int Drawn, double Filled) Hud(string name, string file = null) {
         var dialog = Clients[name].Api.Gui.Dialogs.FirstOrDefault();
         var surface = dialog?.SingleComposer?.Elements.Values.OfType<GuiElementCustomDraw>().FirstOrDefault()?.Surface;
@@ -345,8 +345,9 @@ public class Game {
         byte[] data = surface.Data;
         int drawn = 0, bright = 0;
         for (int i = 0; i < data.Length; i += 4) {
-            if (data[i + 3] > 0) drawn++;
-            if (data[i + 2] > 128) bright++;
+            if (data[i + 3] == 0) continue;
+            drawn++;
+            if (data[i + 2] * 2 > data[i + 3]) bright++;
         }
         return (dialog.IsOpened(), drawn, drawn == 0 ? 0 : (double)bright / drawn);
     }
