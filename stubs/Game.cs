@@ -29,6 +29,8 @@ public class Game {
         public long LookedAtId = -1, UseStartMs;
         public bool RightWasDown, Using, PlayerDataReceived;
         public CollectibleObject UsedItem;
+        /// <summary>The controls of the client's own player, which its copy of the player's entity uses.</summary>
+        public EntityControls Controls = new();
     }
 
     public const float TickSeconds = 0.02f;
@@ -171,7 +173,7 @@ public class Game {
             var packets = client.Api.Network.ToServer.ToArray();
             client.Api.Network.ToServer.Clear();
             foreach (var (channel, index, data) in packets) Server.Network.Channels[channel].Receive(index, data, client.Player);
-            if (client.Api.World.Player.Entity is { } own) client.Player.Entity.Controls.CopyFrom(own.Controls);
+            client.Player.Entity.Controls.CopyFrom(client.Controls);
             client.Player.CurrentEntitySelection = Selection(client.Player.Entity, world.GetEntityById(client.LookedAtId));
             UpdateItemUse(client);
         }
@@ -245,6 +247,7 @@ public class Game {
             copy.FromBytes(reader, true);
             if (copy is EntityPlayer player && player.PlayerUID == world.Player.PlayerUID) {
                 player.Player = world.Player;
+                player.Controls = client.Controls;
                 world.Player.Entity = player;
             }
             copy.Initialize(type, capi, 0);
@@ -298,8 +301,8 @@ public class Game {
 
     /// <summary>A key press or release as the client's input handlers let it through to its player's controls.</summary>
     public void Key(string name, EnumEntityAction action, bool on) {
-        var capi = Clients[name].Api;
-        if (capi.Input.TriggerInWorldAction(action, on) && capi.World.Player.Entity is { } entity) entity.Controls[action] = on;
+        var client = Clients[name];
+        if (client.Api.Input.TriggerInWorldAction(action, on)) client.Controls[action] = on;
     }
 
     public void Mouse(string name, bool left, bool down) {
