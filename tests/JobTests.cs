@@ -91,4 +91,90 @@ public class JobTests {
         Assert.Contains("sound game:sounds/thud at thrownbola", play.Output);
         Assert.Empty(play.Game.Server.World.LoadedEntities.Values.OfType<EntityThrownBola>());
     }
+
+    [Fact]
+    public void HeldCreatureRestsUntilItsTimeRunsOutThenGetsAllBack() {
+        var play = new Play().Run("join p1", "spawn game:wolf-male 0 0 3", "give p1 bola:bola 1").Throw("p1", 2);
+        Entity wolf = play.Entity(2);
+        Assert.Equal(0, wolf.Stats.GetBlended("walkspeed"));
+        Assert.Equal(10, wolf.Properties.KnockbackResistance);
+        Assert.Contains("sleep", wolf.AnimManager.Running);
+        Assert.Contains("Caught in a bola: 19 s left", play.Game.Show(2, "p1"));
+
+        play.Run("tick 20");
+        Assert.Equal(0, play.Hold(2).Immobilized);
+        Assert.Equal(1, wolf.Stats.GetBlended("walkspeed"));
+        Assert.Equal(0, wolf.Properties.KnockbackResistance);
+        Assert.Equal(["idle"], wolf.AnimManager.Running);
+        Assert.Contains("wolf-male#2 takes 0 Injury damage from p1", play.Output);
+    }
+
+    [Fact]
+    public void HeldCreatureCanBeTiedWithRopeAndThenHoldsForTheTiedTime() {
+        var play = new Play().Run("join p1", "join p2 1 0 3", "spawn game:elk-male 0 0 4", "give p1 bola:bola 1", "give p2 game:rope 2", "look p2 3",
+            "mouse p2 right down", "tick 0.1", "mouse p2 right up");
+        Assert.Contains("p2 error cannottie: generation 0 is below 2", play.Output);
+
+        play.Throw("p1", 3).Run("mouse p2 right down", "tick 0.1", "mouse p2 right up");
+        Assert.Equal(2, play.Entity(3).WatchedAttributes.GetInt("generation"));
+        Assert.Contains("p2 ties elk-male#3 with rope", play.Output);
+        Assert.Equal(80, play.Hold(3).Duration);
+        Assert.Contains("Caught in a bola and tied: 79 s left", play.Game.Show(3, "p1"));
+    }
+
+    [Fact]
+    public void RidersOfAHeldCreatureAndHeldRidersArePutOff() {
+        var play = new Play().Run("join p1", "join p2 2 0 4", "spawn game:elk-male 0 0 4", "spawn game:elk-male 4 0 4", "give p1 bola:bola 2",
+            "look p2 3", "mouse p2 right down", "tick 0.1", "mouse p2 right up").Throw("p1", 3);
+        Assert.Contains("p2 error errorCode: This creature is caught in a bola and can't be ridden", play.Output);
+        Assert.Contains("p2 gets off elk-male#3", play.Output);
+
+        play.Run("look p2 4", "mouse p2 right down", "tick 0.1", "mouse p2 right up").Throw("p1", 2);
+        Assert.Contains("p2 error errorCode: You can't ride while caught in a bola", play.Output);
+        Assert.Contains("p2 gets off elk-male#4", play.Output);
+        Assert.Null(((EntityAgent)play.Entity(2)).MountedOn);
+    }
+
+    [Fact]
+    public void HeldPlayerIsToldCantMoveAndFreesItselfFasterByClicking() {
+        var play = new Play().Run("join p1", "join p2 0 0 3", "give p1 bola:bola 1", "key p2 forward on").Throw("p1", 2);
+        var controls = ((EntityAgent)play.Entity(2)).Controls;
+        Assert.False(controls[EnumEntityAction.Forward]);
+        Assert.Single(play.Output.Split('\n'), line => line.Contains("p2 chat group -5: You have been caught in a bola!"));
+        Assert.Contains("p2 error errorCode: You have been caught in a bola!", play.Output);
+
+        play.Run("key p2 forward on", "key p2 sneak on", "tick 0.1");
+        Assert.Contains("[p2] error bolaed: You are caught in a bola and can't move for 19 more seconds", play.Output);
+        Assert.False(controls[EnumEntityAction.Forward]);
+        Assert.True(controls.Sneak);
+
+        float before = play.Hold(2).Accumulated;
+        play.Run("mouse p2 left down", "tick 1");
+        Assert.True(play.Hold(2).Accumulated - before > 5);
+    }
+
+    [Fact]
+    public void SneakingPlayerFreesAHeldCreatureByHoldingRightClickForTheServersReleaseTime() {
+        var play = new Play((ServerConfig, "{\"releaseTime\": 2}"), ("p2/ModConfig/BolaConfig.json", "{\"releaseTime\": 0.5}"))
+            .Run("join p1", "join p2 2 0 3", "spawn game:wolf-male 0 0 3", "give p1 bola:bola 1").Throw("p1", 3)
+            .Run("key p2 sneak on", "look p2 3", "mouse p2 right down", "tick 1.5");
+        Assert.Equal(1, play.Hold(3).Immobilized);
+        play.Run("tick 0.6");
+        Assert.Equal(0, play.Hold(3).Immobilized);
+    }
+
+    [Fact]
+    public void ReleaseRingShowsWhileTheHoldRunsAndFillsWithItsProgress() {
+        var play = new Play().Run("join p1", "join p2 2 0 3", "spawn game:wolf-male 0 0 3", "give p1 bola:bola 1").Throw("p1", 3)
+            .Run("key p2 sneak on", "look p2 3", "mouse p2 right down", "tick 1");
+        string file = Path.Combine(play.Data, "ring.png");
+        var early = play.Game.Hud("p2", file);
+        Assert.True(early.Open);
+        Assert.InRange(early.Filled, 0.2, 0.45);
+        Assert.True(File.Exists(file));
+        play.Run("tick 1");
+        Assert.InRange(play.Game.Hud("p2").Filled, 0.55, 0.8);
+        play.Run("tick 1.1");
+        Assert.False(play.Game.Hud("p2").Open);
+    }
 }
