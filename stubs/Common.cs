@@ -36,7 +36,7 @@ public enum EnumHandHandling { NotHandled, Handled, PreventDefault }
 public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
 public enum EnumInteractMode { Attack, Interact }
 public enum EnumItemUseCancelReason { ReleasedMouse, ChangeSlot, Death }
-public enum EnumChatType { Notification, OwnMessage }
+public enum EnumChatType { Notification }
 public enum EnumDamageSource { Entity, Player, Unknown }
 public enum EnumDamageType { Injury, BluntAttack }
 public enum EnumEntityAction { Forward, Backward, Left, Right, Jump, Sneak, Sprint, Glide, Up, Down, LeftMouseDown, RightMouseDown }
@@ -58,7 +58,6 @@ public class ILogger(TextWriter output, string side) {
     public void Event(string format, params object[] args) => Log("Event", format, args);
     public void Notification(string format, params object[] args) => Log("Notification", format, args);
     public void Debug(string format, params object[] args) => Log("Debug", format, args);
-    public void Error(string format, params object[] args) => Log("Error", format, args);
 }
 
 public class ModInfo { public string ModID, Name, Version; }

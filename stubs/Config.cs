@@ -16,6 +16,5 @@ public static class Lang {
 }
 
 public static class GlobalConstants {
-    public const int GeneralChatGroup = 0;
     public const int DamageLogChatGroup = -5;
 }

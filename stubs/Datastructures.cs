@@ -13,7 +13,6 @@ public class JsonObject(JToken token) {
     public float AsFloat(float def = 0) => Exists ? token.Value<float>() : def;
     public int AsInt(int def = 0) => Exists ? token.Value<int>() : def;
     public string AsString(string def = null) => Exists ? token.Value<string>() : def;
-    public T AsObject<T>(T def = default) => Exists ? token.ToObject<T>() : def;
 }
 
 public interface IAttribute { }
@@ -45,7 +44,6 @@ public class TreeAttribute : ITreeAttribute {
 
     public IAttribute GetAttribute(string key) => values.GetValueOrDefault(key);
     public void SetAttribute(string key, IAttribute value) => values[key] = value;
-    public void RemoveAttribute(string key) => values.Remove(key);
     T Get<T>(string key, T def) => values.GetValueOrDefault(key) is ScalarAttribute<T> a ? a.value : def;
     public int GetInt(string key, int def = 0) => Get(key, def);
     public float GetFloat(string key, float def = 0) => Get(key, def);

@@ -4,7 +4,6 @@
  * clients' copies.
  */
 using System.Text;
-using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -31,7 +30,6 @@ public class EntityProperties {
     public float Weight, KnockbackResistance, EyeHeight;
     public Vec3f HitboxSize;
     public TagSetFast Tags;
-    public string[] TagNames = [];
     public JsonObject Attributes;
     public EntitySidedProperties Client, Server;
 

@@ -75,7 +75,7 @@ public class Game {
             Habitat = Enum.Parse<EnumHabitat>((string)json["habitat"] ?? "Land", true),
             Weight = Float("weight", 0), KnockbackResistance = Float("knockbackResistance", 0), EyeHeight = Float("eyeHeight", 0),
             HitboxSize = new Vec3f((float?)json["hitboxSize"]?["x"] ?? 0.5f, (float?)json["hitboxSize"]?["y"] ?? 0.5f, 0),
-            TagNames = tags, Tags = Server.EntityTagRegistry.Register(tags),
+            Tags = Server.EntityTagRegistry.Register(tags),
             Attributes = new JsonObject(json["attributes"]),
             Client = Sided(json["client"]), Server = Sided(json["server"]),
         };
