@@ -33,9 +33,9 @@ public class BolaConfig {
     [ProtoMember(11)]
     [DefaultValue(500f)]
     public float maxWeight = 500;
-    [ProtoMember(12)] public string[] excludedTags = ["mechanical", "rust-creature", "boss", "bot", "humanoid", "swarm"];
-    [ProtoMember(13)] public string[] neverBolaable = ["*:bear-*", "game:earthworm", "game:grub"];
-    [ProtoMember(14)] public string[] alwaysBolaable = [];
+    [ProtoMember(12, OverwriteList = true)] public string[] excludedTags = ["mechanical", "rust-creature", "boss", "bot", "humanoid", "swarm"];
+    [ProtoMember(13, OverwriteList = true)] public string[] neverBolaable = ["*:bear-*", "game:earthworm", "game:grub"];
+    [ProtoMember(14, OverwriteList = true)] public string[] alwaysBolaable = [];
     [ProtoMember(15)]
     [DefaultValue(3f)] 
     public float releaseTime = 3;

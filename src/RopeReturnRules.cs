@@ -33,13 +33,13 @@ public class RopeReturnOutcome {
 
 [ProtoContract]
 public class RopeReturnRules {
-	[ProtoMember(1)]
+	[ProtoMember(1, OverwriteList = true)]
 	public RopeReturnOutcome[] catchableHit = Array.Empty<RopeReturnOutcome>();
 
-	[ProtoMember(2)]
+	[ProtoMember(2, OverwriteList = true)]
 	public RopeReturnOutcome[] uncatchableHit = Array.Empty<RopeReturnOutcome>();
 
-	[ProtoMember(3)]
+	[ProtoMember(3, OverwriteList = true)]
 	public RopeReturnOutcome[] groundImpact = Array.Empty<RopeReturnOutcome>();
 
 	/// <summary>

@@ -44,6 +44,9 @@ public class JobTests {
         Assert.Equal(1, client.Config.releaseTime);
         play.Run("tick 0.1");
         Assert.Equal(5, client.Config.releaseTime);
+        BolaConfig server = play.Game.Server.ModLoader.GetModSystem<BolaModSystem>().Config;
+        Assert.Equal(server.excludedTags, client.Config.excludedTags);
+        Assert.Equal(server.ropeReturnRules.groundImpact.Length, client.Config.ropeReturnRules.groundImpact.Length);
     }
 
     static ItemSlot[] Hotbar(Play play, string name) => play.Game.Clients[name].Player.InventoryManager.Hotbar;
