@@ -183,7 +183,12 @@ public class Game {
             if (!entity.Despawned) entity.OnGameTick(TickSeconds);
         }
         foreach (var dead in world.LoadedEntities.Values.Where(e => !e.Alive).ToArray()) Despawn(world, dead, EnumDespawnReason.Death);
-        foreach (var client in Clients.Values) TickClient(client);
+        var snapshot = world.LoadedEntities.Values.Select(entity => {
+            var stream = new MemoryStream();
+            entity.ToBytes(new BinaryWriter(stream), true);
+            return (entity, stream.ToArray());
+        }).ToArray();
+        foreach (var client in Clients.Values) TickClient(client, snapshot);
     }
 
     /// <summary>The looked-at entity while some part of it is within the player's picking range of its eyes.</summary>
@@ -223,19 +228,16 @@ public class Game {
         client.RightWasDown = down;
     }
 
-    /// <summary>Delivers the server's packets, mirrors the server's entities through their bytes, then runs the client's tick.</summary>
-    void TickClient(Client client) {
+    /// <summary>Delivers the server's packets, mirrors the server's entities from this tick's bytes of them, then runs the client's tick.</summary>
+    void TickClient(Client client, (Entity Entity, byte[] Bytes)[] snapshot) {
         var capi = client.Api;
         var world = capi.World;
         var packets = client.Player.ToClient.ToArray();
         client.Player.ToClient.Clear();
         foreach (var (channel, index, data) in packets) capi.Network.Channels[channel].Receive(index, data);
 
-        foreach (var entity in Server.World.LoadedEntities.Values) {
-            var stream = new MemoryStream();
-            entity.ToBytes(new BinaryWriter(stream), true);
-            stream.Position = 0;
-            var reader = new BinaryReader(stream);
+        foreach (var (entity, bytes) in snapshot) {
+            var reader = new BinaryReader(new MemoryStream(bytes));
             if (world.LoadedEntities.TryGetValue(entity.EntityId, out Entity copy)) {
                 copy.FromBytes(reader, true);
                 continue;
