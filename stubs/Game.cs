@@ -191,10 +191,14 @@ public class Game {
         foreach (var client in Clients.Values) TickClient(client, snapshot);
     }
 
+    static Vec3d Eye(Entity entity) => entity.Pos.XYZ.Add(0, entity.LocalEyePos.Y, 0);
+
+    float SecondsUsed(Client client) => (Server.World.ElapsedMilliseconds - client.UseStartMs) / 1000f;
+
     /// <summary>The looked-at entity while some part of it is within the player's picking range of its eyes.</summary>
     static EntitySelection Selection(EntityPlayer player, Entity target) {
         if (player == null || target == null || !target.Alive) return null;
-        Vec3d eye = player.Pos.XYZ.Add(0, player.LocalEyePos.Y, 0);
+        Vec3d eye = Eye(player);
         double distance = target.SelectionBox.ToDouble().Translate(target.Pos.X, target.Pos.Y, target.Pos.Z).ShortestDistanceFrom(eye.X, eye.Y, eye.Z);
         return distance <= player.Player.WorldData.PickingRange ? new EntitySelection { Entity = target, HitPosition = target.Pos.XYZ } : null;
     }
@@ -205,7 +209,7 @@ public class Game {
         ItemSlot slot = client.Player.InventoryManager.ActiveHotbarSlot;
         EntitySelection selection = client.Player.CurrentEntitySelection;
         bool down = agent.Controls.RightMouseDown;
-        float seconds = (Server.World.ElapsedMilliseconds - client.UseStartMs) / 1000f;
+        float seconds = SecondsUsed(client);
         if (down && !client.RightWasDown) {
             var handling = EnumHandHandling.NotHandled;
             slot.Itemstack?.Collectible.OnHeldInteractStart(slot, agent, null, selection, true, ref handling);
@@ -284,7 +288,7 @@ public class Game {
         var inventory = client.Player.InventoryManager;
         if (client.Using) {
             client.Using = false;
-            client.UsedItem.OnHeldInteractCancel((Server.World.ElapsedMilliseconds - client.UseStartMs) / 1000f, inventory.ActiveHotbarSlot,
+            client.UsedItem.OnHeldInteractCancel(SecondsUsed(client), inventory.ActiveHotbarSlot,
                 client.Player.Entity, null, client.Player.CurrentEntitySelection, EnumItemUseCancelReason.ChangeSlot);
         }
         inventory.ActiveHotbarSlotNumber = slotNumber;
@@ -295,7 +299,7 @@ public class Game {
         var client = Clients[name];
         Entity target = Server.World.GetEntityById(id) ?? throw new ArgumentException("no entity " + id);
         EntityPos pos = client.Player.Entity.Pos;
-        Vec3d to = target.Pos.XYZ.Add(0, target.SelectionBox.Y2 / 2, 0) - pos.XYZ.Add(0, client.Player.Entity.LocalEyePos.Y, 0);
+        Vec3d to = target.Pos.XYZ.Add(0, target.SelectionBox.Y2 / 2, 0) - Eye(client.Player.Entity);
         pos.Yaw = (float)Math.Atan2(to.X, to.Z);
         pos.Pitch = (float)Math.Atan2(to.Y, Math.Sqrt(to.X * to.X + to.Z * to.Z));
         client.LookedAtId = id;
