@@ -48,7 +48,7 @@ public class IInputAPI {
     }
 }
 
-public class IClientPlayer : IPlayer { public EntitySelection CurrentEntitySelection; }
+public class IClientPlayer : IPlayer { }
 
 public class IClientWorldAccessor : IWorldAccessor {
     public IClientPlayer Player;

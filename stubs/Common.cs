@@ -194,6 +194,7 @@ public class IPlayer {
     public EntityPlayer Entity;
     public IPlayerInventoryManager InventoryManager = new();
     public IWorldPlayerData WorldData = new();
+    public EntitySelection CurrentEntitySelection;
 }
 
 public class EntityControls {

@@ -34,7 +34,6 @@ public class IServerEventAPI(IWorldAccessor world) : IEventAPI(world) {
 
 public class IServerPlayer : IPlayer {
     public readonly List<(string Channel, int Index, byte[] Data)> ToClient = new();
-    public EntitySelection CurrentEntitySelection;
 
     public void SendIngameError(string code, string message = null) => Entity.World.Event($"{PlayerUID} error {code}: {message}");
     public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Entity.World.Event($"{PlayerUID} chat group {groupId}: {message}");
