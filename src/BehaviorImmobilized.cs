@@ -101,7 +101,7 @@ internal class BehaviorImmobilized(Entity entity) : EntityBehavior(entity) {
 
     private IPlayer? player;
     private EntityAgent? playeragent;
-    public bool wasUnroped = false;
+    public bool wasRoped = false;
     public bool playerDamageLogOnce = false;
 
     public override void Initialize(EntityProperties properties, JsonObject attributes) {
@@ -133,18 +133,18 @@ internal class BehaviorImmobilized(Entity entity) : EntityBehavior(entity) {
     /// "trappable" tree or as a top-level float attribute.
     /// </summary>
     private bool IsTrappable() {
-        var testTree = entity.Attributes.GetTreeAttribute("trappable");
-        var flag = false;
+        var trappableTree = entity.Attributes.GetTreeAttribute("trappable");
+        var hasTrapChance = false;
 
-        if (testTree != null && testTree.TryGetFloat("trapChance") is { } floatValue0) {
-            if (floatValue0 > 0) flag = true;
+        if (trappableTree != null && trappableTree.TryGetFloat("trapChance") is { } trapChance) {
+            if (trapChance > 0) hasTrapChance = true;
         }
 
         if (entity.Attributes.GetAttribute("trapChance") is { } attribute) {
-            if (attribute is FloatAttribute { value: > 0 }) flag = true;
+            if (attribute is FloatAttribute { value: > 0 }) hasTrapChance = true;
         }
 
-        return entity.Code.Path.Contains("baby") || flag;
+        return entity.Code.Path.Contains("baby") || hasTrapChance;
     }
 
     public override void OnGameTick(float deltaTime) {
@@ -220,7 +220,7 @@ internal class BehaviorImmobilized(Entity entity) : EntityBehavior(entity) {
                 // current config.
                 BolaedDuration = config.GetImmobilizationTime(entity.Code?.ToString());
                 IsRoped = false;
-                wasUnroped = false;
+                wasRoped = false;
                 playerDamageLogOnce = false;
                 GenerationGrabbedOnce = false;
                 Bolaed = 0;
@@ -278,7 +278,7 @@ internal class BehaviorImmobilized(Entity entity) : EntityBehavior(entity) {
         IsRoped = entity.GetBehavior<EntityBehaviorRopeTieable>().ClothIds is { value.Length: > 0 };
         if (IsRoped) {
             BolaedDuration = config.GetTiedImmobilizationTime(entity.Code?.ToString());
-            wasUnroped = true;
+            wasRoped = true;
 
             // Each tick that a roped entity collides horizontally, it is lifted 1.5 blocks.
             if (entity.CollidedHorizontally) {

@@ -108,7 +108,7 @@ internal class BolaItem : Item {
         var speedmul = 1.5f;
         // The thrower's motion and any mount's motion are each scaled by 1.5 and added to the
         // throw.
-        var origin = byEntity.Pos.Motion * speedmul;
+        var throwerSpeedOffset = byEntity.Pos.Motion * speedmul;
 
         var speedOffsetMul = 1.5f;
         var entitySpeedOffset = new Vec3d();
@@ -120,11 +120,11 @@ internal class BolaItem : Item {
         var position = byEntity.Pos.XYZ.Add(0, byEntity.LocalEyePos.Y, 0);
         // A one-block step along the jittered pitch and yaw, halved, plus those motion terms; a
         // thrower standing still launches at 0.5 along the aim.
-        var to = (position.AheadCopy(1, byEntity.Pos.Pitch + randPitch, byEntity.Pos.Yaw + randYaw) - position) * 0.5 + origin + entitySpeedOffset;
+        var velocity = (position.AheadCopy(1, byEntity.Pos.Pitch + randPitch, byEntity.Pos.Yaw + randYaw) - position) * 0.5 + throwerSpeedOffset + entitySpeedOffset;
 
         // Spawns 0.21 behind the thrower at eye height.
         entity.Pos.SetPosWithDimension(byEntity.Pos.BehindCopy(0.21).XYZ.Add(0, byEntity.LocalEyePos.Y, 0));
-        entity.Pos.Motion.Set(to);
+        entity.Pos.Motion.Set(velocity);
 
         entity.Pos.SetFrom(entity.Pos);
         entity.World = byEntity.World;

@@ -131,7 +131,7 @@ internal class EntityThrownBola : Entity {
 						entity.GetBehavior<BehaviorImmobilized>().BolaedDuration = config.GetImmobilizationTime(entity.Code?.ToString());
 						entity.GetBehavior<BehaviorImmobilized>().GenerationGrabbedOnce = false;
 						entity.GetBehavior<BehaviorImmobilized>().playerDamageLogOnce = false;
-						entity.GetBehavior<BehaviorImmobilized>().wasUnroped = false;
+						entity.GetBehavior<BehaviorImmobilized>().wasRoped = false;
 					}
 					entity.GetBehavior<BehaviorImmobilized>().Bolaed = 1;
 					entity.GetBehavior<BehaviorImmobilized>().attacker = FiredBy;
@@ -184,21 +184,21 @@ internal class EntityThrownBola : Entity {
 			// Impact strength is speed times four, clamped to 0..1, so a speed of 0.2 gives 0.8.
 			// It sets the thud volume, and breaking needs a strength above 0.1, which means a
 			// speed over 0.025.
-			float tmp = GameMath.Clamp((float)motionBeforeCollide.Length() * 4, 0, 1);
+			float impactStrength = GameMath.Clamp((float)motionBeforeCollide.Length() * 4, 0, 1);
 
 
 			if (CollidedHorizontally) {
 				// An axis the physics zeroed gets -1, which reflects the saved velocity at 40%. An
 				// axis still moving keeps its direction at 40%.
-				float cordX = Pos.Motion.X == 0 ? -1 : 1;
-				float cordZ = Pos.Motion.Z == 0 ? -1 : 1;
+				float signX = Pos.Motion.X == 0 ? -1 : 1;
+				float signZ = Pos.Motion.Z == 0 ? -1 : 1;
 
-				Pos.Motion.X = cordX * motionBeforeCollide.X * 0.4f;
-				Pos.Motion.Z = cordZ * motionBeforeCollide.Z * 0.4f;
+				Pos.Motion.X = signX * motionBeforeCollide.X * 0.4f;
+				Pos.Motion.Z = signZ * motionBeforeCollide.Z * 0.4f;
 
 				// NextDouble() > 1 - chance succeeds with about the given probability: a chance of
 				// 0.3 needs a roll above 0.7.
-				if (tmp > 0.1f && World.Rand.NextDouble() > 1f - HorizontalImpactBreakChance) {
+				if (impactStrength > 0.1f && World.Rand.NextDouble() > 1f - HorizontalImpactBreakChance) {
 					World.SpawnCubeParticles(
 							Pos.XYZ.OffsetCopy(0, 0.2, 0),
 							ProjectileStack,
@@ -206,7 +206,7 @@ internal class EntityThrownBola : Entity {
 							ImpactParticleCount,
 							ImpactParticleSize,
 							null,
-							new Vec3f(cordX * (float)motionBeforeCollide.X * 8, 0, cordZ * (float)motionBeforeCollide.Z * 8)
+							new Vec3f(signX * (float)motionBeforeCollide.X * 8, 0, signZ * (float)motionBeforeCollide.Z * 8)
 					);
 					Die();
 				}
@@ -215,7 +215,7 @@ internal class EntityThrownBola : Entity {
 			if (CollidedVertically && motionBeforeCollide.Y <= 0) {
 				// Landing bounce: a Y motion of -0.5 becomes 0.15, which is then clamped to 0.1.
 				Pos.Motion.Y = GameMath.Clamp(motionBeforeCollide.Y * -0.3f, -0.1f, 0.1f);
-				if (tmp > 0.1f && World.Rand.NextDouble() > 1f - VerticalImpactBreakChance) {
+				if (impactStrength > 0.1f && World.Rand.NextDouble() > 1f - VerticalImpactBreakChance) {
 					World.SpawnCubeParticles(
 							Pos.XYZ.OffsetCopy(0, 0.2, 0),
 							ProjectileStack,
@@ -229,7 +229,7 @@ internal class EntityThrownBola : Entity {
 				}
 			}
 
-			World.PlaySoundAt(new AssetLocation("game:sounds/thud"), this, null, false, 32f, tmp);
+			World.PlaySoundAt(new AssetLocation("game:sounds/thud"), this, null, false, 32f, impactStrength);
 			World.SpawnCubeParticles(Pos.XYZ.OffsetCopy(0, 0.25, 0), ProjectileStack, 0.5f, ImpactParticleCount, ImpactParticleSize, null, new Vec3f((float)motionBeforeCollide.X * 8, (float)-motionBeforeCollide.Y * 6, (float)motionBeforeCollide.Z * 8));
 
 			// The ground rope reward applies only while no creature has been hit.
