@@ -124,7 +124,7 @@ internal class BehaviorImmobilized(Entity entity) : EntityBehavior(entity) {
         // Cached so the tick can read the hotbar and controls without a lookup each time.
         if (entity is EntityPlayer entityPlayer) {
             player = entity.World.PlayerByUid(entityPlayer.PlayerUID);
-            playeragent = (EntityAgent)entity;
+            playeragent = entityPlayer;
         }
     }
 
@@ -189,8 +189,8 @@ internal class BehaviorImmobilized(Entity entity) : EntityBehavior(entity) {
 
             if (entity.GetBehavior<EntityBehaviorRideable>() != null) {
                 foreach (var seat in entity.GetBehavior<EntityBehaviorRideable>()!.Seats) {
-                    if (seat != null && seat.Passenger is EntityPlayer)
-                        ((IServerPlayer)entity.World.PlayerByUid(((EntityPlayer)seat.Passenger).PlayerUID))
+                    if (seat != null && seat.Passenger is EntityPlayer passenger)
+                        ((IServerPlayer)entity.World.PlayerByUid(passenger.PlayerUID))
                             .SendIngameError("errorCode", Lang.Get("bola:code-ingameerror-bolaed-mountingcreature"));
                 }
             }

@@ -47,7 +47,7 @@ internal class BolaItem : Item {
         byEntity.StartAnimation(aimAnimation);
 
         IPlayer? dualCallByPlayer = null;
-        if (byEntity is EntityPlayer) dualCallByPlayer = byEntity.World.PlayerByUid(((EntityPlayer)byEntity).PlayerUID);
+        if (byEntity is EntityPlayer entityPlayer) dualCallByPlayer = byEntity.World.PlayerByUid(entityPlayer.PlayerUID);
 
         byEntity.World.PlaySoundAt(new AssetLocation("game:sounds/bow-draw"), byEntity, dualCallByPlayer, false, 8);
         handling = EnumHandHandling.PreventDefault;
@@ -87,16 +87,16 @@ internal class BolaItem : Item {
         slot.MarkDirty();
 
         IPlayer? dualCallByPlayer = null;
-        if (byEntity is EntityPlayer) dualCallByPlayer = byEntity.World.PlayerByUid(((EntityPlayer)byEntity).PlayerUID);
+        if (byEntity is EntityPlayer entityPlayer) dualCallByPlayer = byEntity.World.PlayerByUid(entityPlayer.PlayerUID);
 
         byEntity.World.PlaySoundAt(new AssetLocation("game:sounds/player/throw"), byEntity, dualCallByPlayer, false, 8);
         byEntity.World.PlaySoundAt(new AssetLocation("bola:sounds/throw"), byEntity, dualCallByPlayer, true, 32f);
 
         var type = byEntity.World.GetEntityType(new AssetLocation("bola:thrownbola"));
-        var entity = byEntity.World.ClassRegistry.CreateEntity(type);
-        ((EntityThrownBola)entity).FiredBy = byEntity;
-        ((EntityThrownBola)entity).Damage = damage;
-        ((EntityThrownBola)entity).ProjectileStack = projectileStack;
+        var entity = (EntityThrownBola)byEntity.World.ClassRegistry.CreateEntity(type);
+        entity.FiredBy = byEntity;
+        entity.Damage = damage;
+        entity.ProjectileStack = projectileStack;
 
 
         // Jitter shrinks as accuracy grows. With accuracy 0.6 and a stored random pitch of 1, the

@@ -69,8 +69,6 @@ internal class EntityThrownBola : Entity {
 
 		if (ShouldDespawn) return;
 
-		EntityPos Pos = this.Pos;
-
 		stuck = Collided;
 
 		if (stuck) {
@@ -143,11 +141,11 @@ internal class EntityThrownBola : Entity {
 				// Rope returns only when a player threw the bola and damage landed. A target with
 				// the "bola" tree counts as catchable even when the hold was skipped for liquid.
 				// Any other target drops rope at its own position and shows the thrower an error.
-				if (FiredBy is EntityPlayer && didReceiveDamage) {
+				if (FiredBy is EntityPlayer firedByPlayer && didReceiveDamage) {
 					didHitAnyCreature = true;
 
 					if (treeAttribute != null) {
-						World.PlaySoundFor(new AssetLocation("game:sounds/player/projectilehit"), (FiredBy as EntityPlayer)!.Player, false, 24f, 1f);
+						World.PlaySoundFor(new AssetLocation("game:sounds/player/projectilehit"), firedByPlayer.Player, false, 24f, 1f);
 
 						int returnedRopeAmount = config.GetRopeReturnRules().ChooseCatchableHit(World.Rand);
 						if (returnedRopeAmount > 0) {
@@ -162,7 +160,7 @@ internal class EntityThrownBola : Entity {
 							World.SpawnItemEntity(returnedRopeStack, entity.Pos.XYZ);
 						}
 
-						((World.PlayerByUid((FiredBy as EntityPlayer)!.PlayerUID) as IServerPlayer)!).SendIngameError("errorCode", Lang.Get("bola:code-ingameerror-cannotbebolaed"));
+						(World.PlayerByUid(firedByPlayer.PlayerUID) as IServerPlayer)!.SendIngameError("errorCode", Lang.Get("bola:code-ingameerror-cannotbebolaed"));
 					}
 				}
 
@@ -178,8 +176,6 @@ internal class EntityThrownBola : Entity {
 	}
 
 	public override void OnCollided() {
-		EntityPos Pos = this.Pos;
-
 		if (!beforeCollided && World is IServerWorldAccessor) {
 			// Impact strength is speed times four, clamped to 0..1, so a speed of 0.2 gives 0.8.
 			// It sets the thud volume, and breaking needs a strength above 0.1, which means a
